@@ -29,7 +29,7 @@ namespace HidLibrary
             {
                 return false;
             }
-            if (data.Length > 1 && data[1] == 0)
+            if (data[1] == 0)
             {
                 spv40_device.in_boot_rom = true;
             }

@@ -40,7 +40,7 @@ namespace spv40_board
                     BitConverter.GetBytes(flash_size).CopyTo(answer, 7);
                     return answer;
                 case 0x02: // write
-                    if (len < 0 || addr + (long)len > flash_size || packet.Length < 9 + len)
+                    if (addr + (long)len > flash_size)
                     {
                         return new byte[] { 1 };
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +10,35 @@ using Xunit;
 
 // The forms share one display and the stand-in board is one for the process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class start_tests
+{
+    [Fact]
+    public void main_window_opens_both_dialogs_in_the_configured_language()
+    {
+        var titles = new List<string>();
+        using (var main = new main_form())
+        using (var timer = new Timer { Interval = 100 })
+        {
+            main.renrelor_config.language_flag = 1;
+            main.Show();
+            // closes each dialog that the buttons open, once it is up
+            timer.Tick += (sender, e) =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != main && f.Visible).ToList())
+                {
+                    titles.Add(form.Text);
+                    form.Close();
+                }
+            };
+            timer.Start();
+            ((Button)main.Controls["btn_encrypt"]).PerformClick();
+            ((Button)main.Controls["btn_eraseflash"]).PerformClick();
+            Assert.Equal("SPV40 Firmware Tool", main.Text);
+            Assert.Equal(new[] { "SDK Encryption", "EraseFlash" }, titles);
+        }
+    }
+}
 
 public class encrypt_tests
 {
