@@ -20,15 +20,11 @@ namespace LibUsbDotNet.Main
     public struct UsbSetupPacket
     {
         public byte request_type, request;
-        public short value, index, length;
 
         public UsbSetupPacket(byte request_type, byte request, short value, short index, short length)
         {
             this.request_type = request_type;
             this.request = request;
-            this.value = value;
-            this.index = index;
-            this.length = length;
         }
     }
 }
