@@ -301,7 +301,7 @@ namespace spv40_renrelor
                 }
                 return;
             }
-            if (encrypted_area_size % 32 != 0)
+            if (encrypted_area_size % 32 != 0 || encrypted_area_size > datas.Length - encrypted_area_offset_lower)
             {
                 if (language_flag == 0)
                 {
