@@ -5,7 +5,6 @@
 // application. The stand-ins of the USB libraries in this folder reach the board through here.
 using System;
 using System.IO;
-using System.Text;
 
 namespace spv40_board
 {
@@ -34,11 +33,8 @@ namespace spv40_board
             int len = BitConverter.ToInt32(packet, 5);
             switch (packet[0])
             {
-                case 0x01: // connect: the chip's name and its flash size
-                    var answer = new byte[11];
-                    Encoding.ASCII.GetBytes("SPV40\0").CopyTo(answer, 1);
-                    BitConverter.GetBytes(flash_size).CopyTo(answer, 7);
-                    return answer;
+                case 0x01: // connect
+                    return new byte[] { 0 };
                 case 0x02: // write
                     if (addr + (long)len > flash_size)
                     {
