@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
 
 namespace spv40_renrelor
@@ -73,7 +71,7 @@ namespace spv40_renrelor
 
         private int do_encrypt(ref byte[] datas, int seed)
         {
-            if (datas.Length % (32) != 0)
+            if (datas.Length % 32 != 0)
             {
                 return -1;
             }
@@ -81,29 +79,29 @@ namespace spv40_renrelor
             List<byte> ret = new List<byte>();
             for (int i = 0; i < datas.Length; i += 32)
             {
-                int[] tmp1 = new int[8];
-                byte[] d = datas.Skip(i).Take(32).ToArray();
+                int[] bit_planes = new int[8];
+                byte[] block = datas.Skip(i).Take(32).ToArray();
                 for (int j = 0; j < 8; j++)
                 {
                     for (int k = 0; k < 32; k++)
                     {
-                        tmp1[j] |= ((d[k] & (1 << j)) == 0 ? 0 : (1 << k));
+                        bit_planes[j] |= ((block[k] & (1 << j)) == 0 ? 0 : (1 << k));
                     }
 
                 }
-                int[] tmp2 = new int[8];
-                tmp2[0] = tmp1[0] ^ seed;
-                tmp2[1] = tmp1[1] ^ tmp2[0];
-                tmp2[2] = tmp1[2] ^ tmp2[1];
-                tmp2[3] = tmp1[3] ^ tmp2[2];
-                tmp2[4] = tmp1[4] ^ tmp2[3];
-                tmp2[5] = tmp1[5] ^ tmp2[4];
-                tmp2[6] = tmp1[6] ^ tmp2[5];
-                tmp2[7] = tmp1[7] ^ tmp2[6];
+                int[] chained_planes = new int[8];
+                chained_planes[0] = bit_planes[0] ^ seed;
+                chained_planes[1] = bit_planes[1] ^ chained_planes[0];
+                chained_planes[2] = bit_planes[2] ^ chained_planes[1];
+                chained_planes[3] = bit_planes[3] ^ chained_planes[2];
+                chained_planes[4] = bit_planes[4] ^ chained_planes[3];
+                chained_planes[5] = bit_planes[5] ^ chained_planes[4];
+                chained_planes[6] = bit_planes[6] ^ chained_planes[5];
+                chained_planes[7] = bit_planes[7] ^ chained_planes[6];
 
                 for (int j = 0; j < 8; j++)
                 {
-                    ret.AddRange(BitConverter.GetBytes(tmp2[j]));
+                    ret.AddRange(BitConverter.GetBytes(chained_planes[j]));
                 }
             }
 
@@ -356,23 +354,23 @@ namespace spv40_renrelor
                 {
                     return;//error message has been shown in the function
                 }
-                var data_before = new byte[app.app_datas.Length];
-                app.app_datas.CopyTo(data_before, 0);
+                var new_datas = new byte[app.app_datas.Length];
+                app.app_datas.CopyTo(new_datas, 0);
                 var app2 = new spv_app();
-                app2.try_decode(data_before);
+                app2.try_decode(new_datas);
                 int[] sums = main_form.calcu_resource_checksum(app2);
                 for (int i = 0; i < sums.Length; i++)
                 {
-                    BitConverter.GetBytes(sums[i]).CopyTo(data_before, 32 + i * 16 + (12));
+                    BitConverter.GetBytes(sums[i]).CopyTo(new_datas, 32 + i * 16 + 12);
                 }
-                app2.try_decode(data_before);
+                app2.try_decode(new_datas);
                 if (app.app_datas.SequenceEqual(app2.app_datas) == false)
                 {
                     try
                     {
                         using (StreamWriter sw = new StreamWriter(sf_d.FileName, false))
                         {
-                            sw.BaseStream.Write(data_before, 0, data_before.Length);
+                            sw.BaseStream.Write(new_datas, 0, new_datas.Length);
                         }
                     }
                     catch (Exception ex)
@@ -388,7 +386,6 @@ namespace spv40_renrelor
                         return;
                     }
                 }
-                app = app2;
                 if (language_flag == 0)
                 {
                     MessageBox.Show("固件保存至：" + sf_d.FileName, "完成", MessageBoxButtons.OK, MessageBoxIcon.Information);

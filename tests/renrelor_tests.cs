@@ -75,7 +75,7 @@ public class encrypt_tests
         int[] sums = main_form.calcu_resource_checksum(app);
         for (int i = 0; i < sums.Length; i++)
         {
-            BitConverter.GetBytes(sums[i]).CopyTo(datas, 32 + i * 16 + (12));
+            BitConverter.GetBytes(sums[i]).CopyTo(datas, 32 + i * 16 + 12);
         }
 
         Assert.False(datas.Skip(0x200).Take(0x400).SequenceEqual(make_app().Skip(0x200).Take(0x400)));
