@@ -3,7 +3,6 @@ namespace spv40_renrelor
     using System;
     using System.Drawing;
     using System.Globalization;
-    using System.Runtime.CompilerServices;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Windows.Forms;
@@ -18,7 +17,7 @@ namespace spv40_renrelor
         /// <summary>
         /// Zero means no device handle is open.
         /// </summary>
-        private IntPtr spv40_handle = (IntPtr)0;
+        private IntPtr spv40_handle = IntPtr.Zero;
         
         public ushort vid_short, pid_short;
         /// <summary>
@@ -50,8 +49,8 @@ namespace spv40_renrelor
                 {
                     if (main_form.renrelor_config.flag_filter_driver)
                     {
-                        UsbDeviceFinder usbDevice = new UsbDeviceFinder(vid_short, pid_short);
-                        UsbDevice MyUsbDevice = UsbDevice.OpenUsbDevice(usbDevice);
+                        UsbDeviceFinder usb_finder = new UsbDeviceFinder(vid_short, pid_short);
+                        UsbDevice MyUsbDevice = UsbDevice.OpenUsbDevice(usb_finder);
                         if (MyUsbDevice == null)
                         {
                             // language_flag 0 selects the Chinese texts, and any other value
@@ -174,11 +173,11 @@ namespace spv40_renrelor
                 {
                     if (main_form.renrelor_config.language_flag == 0)
                     {
-                        main_form.print_message("打开设备失败：未能找到待升级设备！\r\n", System.Drawing.Color.DarkRed, true);
+                        main_form.print_message("打开设备失败：未能找到待升级设备！\r\n", Color.DarkRed, true);
                     }
                     else
                     {
-                        main_form.print_message("Fail To Open：Unable To Find The Target Device！\r\n", System.Drawing.Color.DarkRed, true);
+                        main_form.print_message("Fail To Open：Unable To Find The Target Device！\r\n", Color.DarkRed, true);
                     }
                     return;
                 }
@@ -194,13 +193,10 @@ namespace spv40_renrelor
                     {
                         main_form.print_message("Fail To Claim Device Interface！\r\n", Color.DarkRed, true);
                     }
-                    Debug.WriteLine("err = {0}", new object[]
-                    {
-                    err
-                    });
+                    Debug.WriteLine("err = {0}", err);
                     // Zero marks the handle as not open.
                     spv40_hid.spv40_usb_close(this.spv40_handle);
-                    this.spv40_handle = (IntPtr)0;
+                    this.spv40_handle = IntPtr.Zero;
                     return;
                 }
                 
@@ -260,14 +256,14 @@ namespace spv40_renrelor
                 return;
             }
 
-            int num;
+            int erase_len;
             // The length is decimal, unlike the address, so "4096" means 4096 bytes. Empty or
             // non-numeric text becomes 0 and is refused.
-            if (!int.TryParse(txb_len.Text, out num))
+            if (!int.TryParse(txb_len.Text, out erase_len))
             {
-                num = 0;
+                erase_len = 0;
             }
-            if (num <= 0)
+            if (erase_len <= 0)
             {
                 
                 MessageBox.Show("请定义长度大于0的擦除区间！");
@@ -276,24 +272,23 @@ namespace spv40_renrelor
 
             // Erasing is done by writing 0xFF, the erased flash value, over every byte of the
             // range.
-            List<byte> list = new List<byte>();
-            for (int i = 0; i < num; i++)
+            List<byte> erase_data = new List<byte>();
+            for (int i = 0; i < erase_len; i++)
             {
-                list.Add(0xFF);
+                erase_data.Add(0xFF);
             }
-            byte[] array = list.ToArray();
             // data_slice (256) is passed along with the whole buffer.
-            if (main_form.renrelor_write_flash(addr, data_slice, array) != 0)
+            if (main_form.renrelor_write_flash(addr, data_slice, erase_data.ToArray()) != 0)
             {
               
                 if (main_form.renrelor_config.language_flag == 0)
                 {
-                    main_form.print_message(string.Format("擦除数据失败！\r\n"),  Color.DarkRed, true);
+                    main_form.print_message("擦除数据失败！\r\n",  Color.DarkRed, true);
 
                 }
                 else
                 {
-                    main_form.print_message(string.Format("Erase Data Incomplete！\r\n"),  Color.DarkRed, true);
+                    main_form.print_message("Erase Data Incomplete！\r\n",  Color.DarkRed, true);
                 }
                 
                
