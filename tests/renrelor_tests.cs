@@ -59,7 +59,7 @@ public class encrypt_tests
     }
 
     [Fact]
-    public void encrypt_job_changes_the_area_and_rewrites_each_resource_checksum()
+    public void encrypt_changes_the_area_and_rewrites_each_resource_checksum()
     {
         var datas = make_app();
         var area = datas.Skip(0x200).Take(0x400).ToArray();
@@ -136,7 +136,7 @@ public class erase_tests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void erase_job_writes_ff_over_the_range_only_and_reboots(bool flag_filter_driver)
+    public void erase_writes_ff_over_the_range_only_and_reboots(bool flag_filter_driver)
     {
         erase("1000", "4096", flag_filter_driver);
         var flash = File.ReadAllBytes(spv40_device.flash_file);
